@@ -8,8 +8,6 @@ using System.Xml.Serialization;
 using System.Text;
 using System.DirectoryServices;
 using System.Data;
-using Microsoft.SharePoint;
-using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
 using UsersADBrowser.Helpers;
 
@@ -61,7 +59,7 @@ namespace UsersADBrowser.WebParts
         private int _cachingTimeOU = 120;
         private int _cachingTimeUserList = 120;
 
-        eUserLinkMode _linkMode = eUserLinkMode.WebPartPage;
+        eUserLinkMode _linkMode = eUserLinkMode.Page;
         #endregion
 
         [FriendlyName("LDAP Path start entry"),
@@ -88,7 +86,7 @@ namespace UsersADBrowser.WebParts
         {
             // The default filter selects person users with a surname and skips accounts whose
             // userAccountControl has bit 2 (disabled) set, using the bitwise-AND matching rule.
-            get { return _ldapUsersFilter == "" ? "(&(objectCategory=Person)(objectClass=User)(sn=*)(!userAccountControl:1.2.840.113556.1.4.803:=2))" : _ldapUsersFilter; }
+            get { return _ldapUsersFilter == "" ? "(&(objectCategory=Person)(objectClass=User)(sn=*)(!(userAccountControl:1.2.840.113556.1.4.803:=2)))" : _ldapUsersFilter; }
             set { _ldapUsersFilter = value; }
         }        
 

@@ -1,0 +1,51 @@
+// Stand-in for SharePoint, the host that loads the web part: only the types that the project's
+// code names, doing no more than lets that code run on a plain ASP.NET page.
+using System;
+using System.Web.UI.WebControls;
+
+namespace Microsoft.SharePoint.WebPartPages
+{
+    public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
+    {
+        // Mono's WebPart throws NotImplementedException here, and a Panel's rendering reads it.
+        public override ContentDirection Direction
+        {
+            get { return ContentDirection.NotSet; }
+            set { }
+        }
+    }
+
+    public class SPWebPartManager : System.Web.UI.WebControls.WebParts.WebPartManager
+    {
+    }
+
+    public enum Storage
+    {
+        None,
+        Personal,
+        Shared
+    }
+
+    [AttributeUsage(AttributeTargets.Property)]
+    public sealed class FriendlyNameAttribute : Attribute
+    {
+        public FriendlyNameAttribute(string name)
+        {
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Property)]
+    public sealed class WebPartStorageAttribute : Attribute
+    {
+        public WebPartStorageAttribute(Storage storage)
+        {
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.WebControls
+{
+    public class LayoutsPageBase : System.Web.UI.Page
+    {
+    }
+}
