@@ -1,6 +1,8 @@
 // Stand-in for SharePoint, the host that loads the web part: only the types that the project's
 // code names, doing no more than lets that code run on a plain ASP.NET page.
 using System;
+using System.Reflection;
+using System.Web.UI;
 using System.Web.UI.WebControls;
 
 namespace Microsoft.SharePoint.WebPartPages
@@ -12,6 +14,20 @@ namespace Microsoft.SharePoint.WebPartPages
         {
             get { return ContentDirection.NotSet; }
             set { }
+        }
+
+        private static readonly FieldInfo _controlsField = typeof(Control).GetField("_controls", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        // Mono's Part hands out a collection of its own that is never rendered nor searched:
+        // give back the control's own collection, as Control.Controls does.
+        public override ControlCollection Controls
+        {
+            get
+            {
+                if (_controlsField.GetValue(this) == null)
+                    _controlsField.SetValue(this, CreateControlCollection());
+                return (ControlCollection)_controlsField.GetValue(this);
+            }
         }
     }
 

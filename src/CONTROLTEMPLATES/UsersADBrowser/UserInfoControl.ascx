@@ -1,0 +1,3 @@
+<%@ Control Language="C#" Inherits="UsersADBrowser.Controls.UserInfoControl" %>
+<asp:Label ID="lblErrorMsg" runat="server" ForeColor="Red" />
+<asp:DetailsView ID="dvUserInfo" runat="server" AutoGenerateRows="false" />
