@@ -18,16 +18,25 @@ namespace Microsoft.SharePoint.WebPartPages
 
         private static readonly FieldInfo _controlsField = typeof(Control).GetField("_controls", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        // Mono's Part hands out a collection of its own that is never rendered nor searched:
-        // give back the control's own collection, as Control.Controls does.
+        // Mono's Part hands out a collection of its own that is never rendered nor searched: give
+        // back the control's own, once the child controls are created, as ASP.NET's Part does.
         public override ControlCollection Controls
         {
             get
             {
+                EnsureChildControls();
                 if (_controlsField.GetValue(this) == null)
                     _controlsField.SetValue(this, CreateControlCollection());
                 return (ControlCollection)_controlsField.GetValue(this);
             }
+        }
+
+        // The host has a web part's child controls made before its view state is loaded, so that
+        // their state finds them whole (a grid's columns included) on a postback.
+        protected override void TrackViewState()
+        {
+            base.TrackViewState();
+            EnsureChildControls();
         }
     }
 

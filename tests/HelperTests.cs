@@ -1,4 +1,5 @@
 using System.Data;
+using System.Linq;
 using System.Text;
 using UsersADBrowser.Helpers;
 using UsersADBrowser.WebParts;
@@ -77,6 +78,25 @@ namespace UsersADBrowser.Tests
         {
             Assert.Equal("Anna Smith", FieldTypeHelper.FormatManagerField("CN=Anna Smith,OU=Head Office,DC=localhost"));
             Assert.Equal("", FieldTypeHelper.FormatManagerField("OU=Head Office"));
+        }
+
+        [Fact]
+        public void SearchMatchesAnyColumnButTheAccountTakesWildcardsLiterallyAndSorts()
+        {
+            DataTable users = new DataTable();
+            users.Columns.Add("UserAccount");
+            users.Columns.Add("sn");
+            users.Columns.Add("title");
+            users.Rows.Add("ann@x", "Adams", "50% [lead]");
+            users.Rows.Add("bob@x", "Baker", "Agent");
+            users.Rows.Add("cat@x", "Clark", "Agent*");
+
+            string[] Names(DataTable t) => t.DefaultView.Cast<DataRowView>().Select(r => (string)r["sn"]).ToArray();
+            Assert.Equal(new[] { "Baker", "Clark" }, Names(UsersADBrowserHelper.SearchUsersList(users, "agent", "sn", "")));
+            Assert.Empty(Names(UsersADBrowserHelper.SearchUsersList(users, "x", "sn", "")));
+            Assert.Equal(new[] { "Adams" }, Names(UsersADBrowserHelper.SearchUsersList(users, "% [", "sn", "")));
+            Assert.Equal(new[] { "Clark" }, Names(UsersADBrowserHelper.SearchUsersList(users, "t*", "sn", "")));
+            Assert.Equal(new[] { "Clark", "Baker", "Adams" }, Names(UsersADBrowserHelper.SearchUsersList(users, "", "sn", "sn desc")));
         }
     }
 }

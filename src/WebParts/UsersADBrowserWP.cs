@@ -295,7 +295,8 @@ namespace UsersADBrowser.WebParts
 
             // The tree and list are filled only on the first request. On postbacks the event
             // handlers refill the list, and the grid's view state keeps the rendered state.
-            if (!this.Page.IsPostBack)
+            // Without a template (tvOU unset) only the template's error is shown.
+            if (!this.Page.IsPostBack && tvOU != null)
             {
                 FillTreeViewOU();
                 FillUserList();
@@ -308,7 +309,8 @@ namespace UsersADBrowser.WebParts
 
         protected override void OnPreRender(EventArgs e)
         {
-            this.CheckViewMode();
+            if (tvOU != null)
+                this.CheckViewMode();
         }
 
         /// <summary>

@@ -19,7 +19,7 @@
     <tr>
         <td id="LeftPane" valign="top">
             <asp:XmlDataSource ID="xmlOUTreeData" runat="server" XPath="/items/item" />
-            <asp:TreeView ID="tvOU" runat="server">
+            <asp:TreeView ID="tvOU" runat="server" SelectedNodeStyle-Font-Bold="true">
                 <DataBindings>
                     <asp:TreeNodeBinding DataMember="item" TextField="title" ValueField="title" />
                 </DataBindings>
