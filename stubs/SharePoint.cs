@@ -46,8 +46,6 @@ namespace Microsoft.SharePoint.WebPartPages
 
     public enum Storage
     {
-        None,
-        Personal,
         Shared
     }
 

@@ -23,7 +23,7 @@ namespace System.Web.UI.WebControls.WebParts
             OldDisplayMode = oldDisplayMode;
         }
 
-        public WebPartDisplayMode OldDisplayMode { get; set; }
+        public WebPartDisplayMode OldDisplayMode { get; private set; }
     }
 
     public delegate void WebPartDisplayModeEventHandler(object sender, WebPartDisplayModeEventArgs e);
