@@ -121,7 +121,9 @@ namespace UsersADBrowser.Tests
             Assert.Contains("<a href=\"javascript:UserClick('accountname=bjones%40localhost');\">Jones</a>", dialog);
             Assert.Contains("<img src=\"/photos/localhost/bjones.jpg\"", dialog);
             Assert.Contains("onload=\"IMNRC('bob.jones@localhost', this)\"", dialog);
-            Assert.Contains("onload=\"IMNRC('adams@localhost', this)\"", Browser.Get("test-hosts/Dialog.aspx?path=Head+Office%2fSales"));
+            string sales = Browser.Get("test-hosts/Dialog.aspx?path=Head+Office%2fSales");
+            Assert.Contains("onload=\"IMNRC('adams@localhost', this)\"", sales);
+            Assert.Contains("onload=\"IMNRC('o\\u0027davis@localhost', this)\"", sales);
 
             string external = Browser.Get("test-hosts/External.aspx?path=Head+Office%2fIT");
             Assert.Contains("<a href=\"/person.aspx?accountname=bjones%40localhost\" target=\"_blank\">Jones</a>", external);
@@ -165,6 +167,7 @@ namespace UsersADBrowser.Tests
             Assert.Contains("<td>Manager</td><td>Anna Smith</td>", page);
             Assert.Contains("<img src=\"/_layouts/UsersADBrowser/img/person.png\"", page);
             Assert.Contains("onload=\"IMNRC('bob.jones@localhost', this)\"", page);
+            Assert.Contains("onload=\"IMNRC('o\\u0027davis@localhost', this)\"", Browser.Get("_layouts/UsersADBrowser/UserInfo.aspx?accountname=davis%40localhost"));
         }
 
         [Fact]

@@ -213,7 +213,7 @@ namespace UsersADBrowser.Controls
 
             if (IsShowPresence && strAddress != "")
             {
-                dvUserInfo.Rows[iMailDiff].Cells[1].Text = FieldTypeHelper.presenceHtmlCode.Replace("{SIPADDRESS}", strAddress).Replace("{GUID}", Guid.NewGuid().ToString()).Replace("{TYPE}", strAddressType) + dvUserInfo.Rows[iMailDiff].Cells[1].Text + "</span>";
+                dvUserInfo.Rows[iMailDiff].Cells[1].Text = FieldTypeHelper.presenceHtmlCode.Replace("{SIPADDRESS}", HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(strAddress))).Replace("{GUID}", Guid.NewGuid().ToString()).Replace("{TYPE}", strAddressType) + dvUserInfo.Rows[iMailDiff].Cells[1].Text + "</span>";
             }
         }
 

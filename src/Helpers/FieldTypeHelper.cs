@@ -51,7 +51,7 @@ namespace UsersADBrowser.Helpers
             string strReturn = "";
             if (type != "")
             {
-                strReturn = presenceHtmlCode.Replace("{SIPADDRESS}", val).Replace("{GUID}", Guid.NewGuid().ToString()).Replace("{TYPE}", type) + "</span>";
+                strReturn = presenceHtmlCode.Replace("{SIPADDRESS}", HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(val))).Replace("{GUID}", Guid.NewGuid().ToString()).Replace("{TYPE}", type) + "</span>";
             }
             return strReturn;
         }
