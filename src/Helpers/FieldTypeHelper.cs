@@ -61,12 +61,12 @@ namespace UsersADBrowser.Helpers
 
         public static string FormatManagerField(string val)
         {
-            string[] arrDist = val.Split(',');
+            string[] arrDist = System.Text.RegularExpressions.Regex.Split(val, @"(?<!\\),");
             for (int i=0; i < arrDist.Length; i++)
             {
                 if (arrDist[i].Trim().StartsWith("CN="))
                 {
-                    return arrDist[i].Trim().Substring(3);
+                    return arrDist[i].Trim().Substring(3).Replace("\\,", ",");
                 }
             }
             return "";
