@@ -97,6 +97,19 @@ namespace System.DirectoryServices
         public ResultPropertyCollection Properties { get; private set; }
     }
 
+    /// <summary>FindAll reads the results whole and disconnects, so Dispose has nothing left to release.</summary>
+    public class SearchResultCollection : ReadOnlyCollectionBase, IDisposable
+    {
+        internal SearchResultCollection(List<SearchResult> results)
+        {
+            InnerList.AddRange(results);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
     public class DirectoryEntry : IDisposable
     {
         private readonly string _host;
@@ -154,7 +167,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry _searchRoot;
 
@@ -175,7 +188,7 @@ namespace System.DirectoryServices
 
         public SearchScope SearchScope { get; set; }
 
-        public List<SearchResult> FindAll()
+        public SearchResultCollection FindAll()
         {
             string[] attrs = null;
             if (PropertiesToLoad.Count > 0)
@@ -195,7 +208,7 @@ namespace System.DirectoryServices
                     results.Add(new SearchResult(found.next()));
                 if (Sort != null)
                     results = results.OrderBy(r => r.Properties.Contains(Sort.PropertyName) ? (string)r.Properties[Sort.PropertyName][0] : "", StringComparer.OrdinalIgnoreCase).ToList();
-                return results;
+                return new SearchResultCollection(results);
             }
             finally
             {
@@ -205,7 +218,11 @@ namespace System.DirectoryServices
 
         public SearchResult FindOne()
         {
-            return FindAll().FirstOrDefault();
+            return FindAll().Cast<SearchResult>().FirstOrDefault();
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

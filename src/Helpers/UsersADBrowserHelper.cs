@@ -37,16 +37,16 @@ namespace UsersADBrowser.Helpers
         {
 
             using (HostingEnvironment.Impersonate())
+            using (DirectoryEntry de = new DirectoryEntry(strLdapPath))
+            using (DirectorySearcher ds = new DirectorySearcher(de))
             {
-                DirectoryEntry de = new DirectoryEntry(strLdapPath);
-
-                DirectorySearcher ds = new DirectorySearcher(de);
                 ds.Filter = "(objectCategory=organizationalUnit)";
                 ds.PageSize = 500;
                 ds.Sort = new SortOption("name", System.DirectoryServices.SortDirection.Ascending);
                 ds.PropertiesToLoad.Add("name");
                 ds.SearchScope = SearchScope.OneLevel;
-                foreach (SearchResult sr in ds.FindAll())
+                using (SearchResultCollection results = ds.FindAll())
+                foreach (SearchResult sr in results)
                 {
                     string strPropVal = GetADProperty("name", sr);
                     if (arrExcludeNames == null || Array.IndexOf(arrExcludeNames, strPropVal.ToLower()) == -1)
@@ -57,8 +57,6 @@ namespace UsersADBrowser.Helpers
                         sbOUs.Append("</item>");
                     }
                 }
-                de.Close();
-                de.Dispose();
             }
             return sbOUs.ToString();
 
@@ -136,13 +134,12 @@ namespace UsersADBrowser.Helpers
             System.Data.DataTable table = new DataTable("UsersList");
 
             using (HostingEnvironment.Impersonate())
+            using (DirectoryEntry entry = new DirectoryEntry(ldapPath))
+            using (DirectorySearcher searcher = new DirectorySearcher(entry))
             {
-
-                DirectoryEntry entry = new DirectoryEntry(ldapPath);
                 //get distinguishedName 
                 string domainDistinguishedName = entry.Properties["distinguishedName"][0].ToString();
 
-                DirectorySearcher searcher = new DirectorySearcher(entry);
                 searcher.Filter = filter;
                 searcher.PageSize = 500;
                 searcher.Sort = new SortOption(sortProp, System.DirectoryServices.SortDirection.Ascending);
@@ -169,7 +166,8 @@ namespace UsersADBrowser.Helpers
 
                 string strDefaultFQDN = GetFqdnFromEntry(domainDistinguishedName);
 
-                foreach (SearchResult result in searcher.FindAll())
+                using (SearchResultCollection results = searcher.FindAll())
+                foreach (SearchResult result in results)
                 {
                     string strDistinguishedName = GetADProperty("distinguishedName", result);
                     List<string> lOUs = GetOUsFromDistName(strDistinguishedName);
@@ -204,8 +202,6 @@ namespace UsersADBrowser.Helpers
                         table.Rows.Add(values);
                     }
                 }
-                entry.Close();
-                entry.Dispose();
             }
 
             return table;
