@@ -68,13 +68,13 @@ namespace UsersADBrowser.WebParts
         Browsable(true)]
         public string LDAPStartPath
         {
-            get { return _ldapStartPath == "" ? UsersADBrowserHelper.GetDefaultNamingContext() : _ldapStartPath; }
+            get { return String.IsNullOrEmpty(_ldapStartPath) ? UsersADBrowserHelper.GetDefaultNamingContext() : _ldapStartPath; }
             set
             {
                 // A value with no "DC=" component is passed to FormatLdapEntry. Empty and null
                 // values are kept as they are, so the getter falls back to the default naming
                 // context.
-                _ldapStartPath = ((value.ToUpper().IndexOf("DC=") == -1) && (value != "") && (value != null)) ? UsersADBrowserHelper.FormatLdapEntry(value) : value;
+                _ldapStartPath = ((value != null) && (value != "") && (value.ToUpper().IndexOf("DC=") == -1)) ? UsersADBrowserHelper.FormatLdapEntry(value) : value;
             }
         }
 
