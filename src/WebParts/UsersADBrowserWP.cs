@@ -726,10 +726,17 @@ namespace UsersADBrowser.WebParts
 
                 HttpContext.Current.Response.Write(strBld.ToString());
                 // Ending the response stops the rest of the page from rendering into the download.
-                // The catch below also swallows the abort exception that Response.End raises.
+                // The first catch below swallows the abort exception that Response.End raises.
                 HttpContext.Current.Response.End();
             }
-            catch { }
+            catch (System.Threading.ThreadAbortException) { }
+            catch (Exception ex)
+            {
+                // The download is called off, so the page and its error block render instead.
+                HttpContext.Current.Response.ClearHeaders();
+                HttpContext.Current.Response.ClearContent();
+                WPException = "btnExport_Click error - " + ex.Message;
+            }
         }
         #endregion
 
