@@ -183,7 +183,7 @@ namespace UsersADBrowser.Helpers
                         object[] values = new object[arrProps.Length + defColumns];
 
                         string strAccountName = GetADProperty("sAMAccountName", result);
-                        string strUserPrincipalName = GetADProperty("msRTCSIP-PrimaryUserAddress", result);
+                        string strSipAddress = GetADProperty("msRTCSIP-PrimaryUserAddress", result);
                         string strEmail = GetADProperty("mail", result);
 
                         values[0] = strAccountName + "@" + strDefaultFQDN;
@@ -191,7 +191,7 @@ namespace UsersADBrowser.Helpers
                         if (isShowPhoto)
                             values[1] = "";
                         if (isShowPresence)
-                            values[defColumns - 1] = strUserPrincipalName + ";" + strEmail;
+                            values[defColumns - 1] = strSipAddress + ";" + strEmail;
 
 
 
@@ -275,11 +275,11 @@ namespace UsersADBrowser.Helpers
 
             using (HostingEnvironment.Impersonate())
             {
-                string[] strUserFQDN = accountName.Split('@');
+                string[] arrUserFQDN = accountName.Split('@');
 
-                DirectoryEntry entry = new DirectoryEntry("LDAP://" + strUserFQDN[1]);
+                DirectoryEntry entry = new DirectoryEntry("LDAP://" + arrUserFQDN[1]);
                 DirectorySearcher searcher = new DirectorySearcher(entry);
-                searcher.Filter = "sAMAccountName=" + EscapeLdapFilter(strUserFQDN[0]);
+                searcher.Filter = "sAMAccountName=" + EscapeLdapFilter(arrUserFQDN[0]);
                 searcher.SearchScope = System.DirectoryServices.SearchScope.Subtree;
 
                 if (isShowPhoto)

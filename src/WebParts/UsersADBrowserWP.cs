@@ -53,7 +53,7 @@ namespace UsersADBrowser.WebParts
             Full,
             UserList
         }
-        private eViewMode _vewMode = eViewMode.Full;
+        private eViewMode _viewMode = eViewMode.Full;
 
         private int _imageListWidth = 62;
         private int _cachingTimeOU = 120;
@@ -136,8 +136,8 @@ namespace UsersADBrowser.WebParts
         Browsable(true)]
         public eViewMode ViewMode
         {
-            get { return _vewMode; }
-            set { _vewMode = value; }
+            get { return _viewMode; }
+            set { _viewMode = value; }
         }
 
         [FriendlyName("User Info mode"),
@@ -318,7 +318,7 @@ namespace UsersADBrowser.WebParts
         /// </summary>
         private void FillTreeViewOU()
         {
-            if (_vewMode == eViewMode.UserList)
+            if (_viewMode == eViewMode.UserList)
             {
                 return;
             }
@@ -755,14 +755,14 @@ namespace UsersADBrowser.WebParts
 
         private void CheckViewMode()
         {
-            if (_vewMode == eViewMode.Full)
+            if (_viewMode == eViewMode.Full)
             {
                 phSplitterCode.Visible = true;
                 tvOU.Visible = true;
                 chSubTree.Visible = true;
             }
 
-            if (_vewMode == eViewMode.UserList)
+            if (_viewMode == eViewMode.UserList)
             {
                 phSplitterCode.Visible = false;
                 tvOU.Visible = false;
