@@ -192,28 +192,26 @@ namespace UsersADBrowser.Controls
             if (dvUserInfo.Rows.Count == 0)
                 return;
 
-            int iMailDiff = IsShowPhoto ? 1 : 0;
+            int iRowDiff = IsShowPhoto ? 1 : 0;
             if (IsShowPhoto)
                 dvUserInfo.Rows[0].Cells[1].Text = FieldTypeHelper.FormatImageField(strAccountName, this.ImageFormatUrl, _imageDetailsWidth);
 
             int iPos = Array.IndexOf(_arrPropsInLower, "mail");
             if (iPos != -1)
             {
-                dvUserInfo.Rows[iPos + iMailDiff].Cells[1].Text = FieldTypeHelper.FormatEmailField(dvUserInfo.Rows[iPos + iMailDiff].Cells[1].Text);
+                dvUserInfo.Rows[iPos + iRowDiff].Cells[1].Text = FieldTypeHelper.FormatEmailField(dvUserInfo.Rows[iPos + iRowDiff].Cells[1].Text);
             }
 
-
-            int iManDiff = IsShowPhoto ? 1 : 0;
 
             iPos = Array.IndexOf(_arrPropsInLower, "manager");
             if (iPos != -1)
             {
-                dvUserInfo.Rows[iPos + iManDiff].Cells[1].Text = FieldTypeHelper.FormatManagerField(dvUserInfo.Rows[iPos + iManDiff].Cells[1].Text);
+                dvUserInfo.Rows[iPos + iRowDiff].Cells[1].Text = FieldTypeHelper.FormatManagerField(dvUserInfo.Rows[iPos + iRowDiff].Cells[1].Text);
             }
 
             if (IsShowPresence && strAddress != "")
             {
-                dvUserInfo.Rows[iMailDiff].Cells[1].Text = FieldTypeHelper.presenceHtmlCode.Replace("{SIPADDRESS}", HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(strAddress))).Replace("{GUID}", Guid.NewGuid().ToString()).Replace("{TYPE}", strAddressType) + dvUserInfo.Rows[iMailDiff].Cells[1].Text + "</span>";
+                dvUserInfo.Rows[iRowDiff].Cells[1].Text = FieldTypeHelper.presenceHtmlCode.Replace("{SIPADDRESS}", HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(strAddress))).Replace("{GUID}", Guid.NewGuid().ToString()).Replace("{TYPE}", strAddressType) + dvUserInfo.Rows[iRowDiff].Cells[1].Text + "</span>";
             }
         }
 

@@ -20,7 +20,7 @@ namespace UsersADBrowser.Helpers
 
         public static string FormatEmailField(string val)
         {
-            return "<a href=\"mailto:" + val + "\">" + val + "</a>"; ;
+            return "<a href=\"mailto:" + val + "\">" + val + "</a>";
         }
 
 

@@ -250,7 +250,7 @@ namespace UsersADBrowser.WebParts
 
         protected override void InitControls(System.Web.UI.Control ctl)
         {
-            ((WebPartManager)this.CurrentWebPartManager).DisplayModeChanged
+            this.CurrentWebPartManager.DisplayModeChanged
                 += new WebPartDisplayModeEventHandler(this.WebPartManager_DisplayModeChanged);
 
             chSubTree = (CheckBox)GetControl(ctl, "chSubTree");
@@ -482,7 +482,7 @@ namespace UsersADBrowser.WebParts
                 dgUserList.DataBind();
 
                 // The pager is hidden when all rows fit on one page.
-                dgUserList.PagerStyle.Visible = (dgUserList.PageCount > 1) ? true : false;
+                dgUserList.PagerStyle.Visible = dgUserList.PageCount > 1;
                 lblTotalValue.Text = dataSourceUsers.DefaultView.Count.ToString();
             }
             catch (Exception ex)
@@ -585,11 +585,10 @@ namespace UsersADBrowser.WebParts
                         // type.
                         if (ctr.GetType().ToString() == "System.Web.UI.WebControls.DataGridLinkButton")
                         {
-                            LinkButton lnk = ((LinkButton)ctr);
                             // Resetting this SharePoint form flag lets the paging and sorting
                             // links post back more than once. Without it, the flag can stay set
                             // after an earlier submit and block later postbacks.
-                            lnk.OnClientClick = "_spFormOnSubmitCalled = false;";
+                            ((LinkButton)ctr).OnClientClick = "_spFormOnSubmitCalled = false;";
                         }
                     }
                 }
@@ -743,8 +742,7 @@ namespace UsersADBrowser.WebParts
         #region Private Methods
         private void WebPartManager_DisplayModeChanged(object sender, WebPartDisplayModeEventArgs e)
         {
-            WebPartDisplayMode oldMode = e.OldDisplayMode;
-            if (oldMode.Name == "Edit")
+            if (e.OldDisplayMode.Name == "Edit")
             {
                 // Leaving edit mode reloads the page without a query string so that changed
                 // settings are read afresh; the grid columns are built from those settings in

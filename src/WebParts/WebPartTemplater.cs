@@ -120,7 +120,7 @@ namespace UsersADBrowser.WebParts
                 }
                 catch (Exception ex)
                 {
-                    this.WPException += String.Format("No access to templates directory : {0}", ex.Message.ToString());
+                    this.WPException += String.Format("No access to templates directory : {0}", ex.Message);
                     return null;
                 }
 
@@ -132,7 +132,7 @@ namespace UsersADBrowser.WebParts
             }
             catch (Exception ex)
             {
-                WPException += "Cannot load controls in WebPart: " + ex.Message.ToString();
+                WPException += "Cannot load controls in WebPart: " + ex.Message;
                 return null;
             }
             finally
@@ -155,8 +155,7 @@ namespace UsersADBrowser.WebParts
         protected Control GetControl(Control ctl, string controlID)
         {
             // Returns null when no control has that ID, so callers must check before use.
-            Control linkCtrl = (Control)ctl.FindControl(controlID);
-            return linkCtrl;
+            return ctl.FindControl(controlID);
         }
 
         /// <summary>
@@ -175,7 +174,7 @@ namespace UsersADBrowser.WebParts
             {
                 // The rendering exception is swallowed so a failing component shows its message
                 // instead of breaking the whole page.
-                WPException += "Error rendering WebPart: " + e.Message.ToString();
+                WPException += "Error rendering WebPart: " + e.Message;
             }
             finally
             {
