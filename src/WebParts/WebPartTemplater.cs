@@ -110,13 +110,13 @@ namespace UsersADBrowser.WebParts
             try
             {
                 //check to make sure user has access to _controltemplates directory
-                string _templatePath = Page.Request.MapPath(_wpTmplPath);
+                string templatePath = Page.Request.MapPath(_wpTmplPath);
                 try
                 {
                     // The listing is discarded; the call only probes access, so an unreadable
                     // folder is reported as a permissions message rather than a generic load
                     // failure.
-                    System.IO.Directory.GetFiles(_templatePath);
+                    System.IO.Directory.GetFiles(templatePath);
                 }
                 catch (Exception ex)
                 {

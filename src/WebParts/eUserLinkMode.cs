@@ -14,7 +14,7 @@ namespace UsersADBrowser.WebParts
 		/// </summary>
 		Page,
 		/// <summary>
-		/// Link will be opened in new page.
+		/// Link will be opened in the external page (ExternalPageUrl), in new window.
 		/// </summary>
 		ExternalPage
 	}
